@@ -114,6 +114,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             // 
             // TestSonarForm
             // 
+            this.ClientSize = new System.Drawing.Size(750, 180);
             this.Controls.Add(this.label3);
             this.Controls.Add(this.label2);
             this.Controls.Add(this.label1);
