@@ -249,6 +249,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         private void subscription_OnPingDataEvent(object sender, SounderPingEventArgs args)
         {
+            System.Diagnostics.Debug.WriteLine("Subscription {0} ping {1} depth {2}", sender.GetHashCode(), args.PingNumber, args.Depth);
         }
 
     }

@@ -56,7 +56,7 @@ namespace Torrimex.Navsuite.SounderSubscription
         /// </summary>
         static TestSounderDevice()
         {
-            _SounderIPAddress = "192.168.6.151"; //pinging not supported by some sounders
+            _SounderIPAddress = Environment.GetEnvironmentVariable("SOUNDER_IP_ADDRESS") ?? "192.168.6.151"; //pinging not supported by some sounders
             _Instance = new TestSounderDevice();
         }
 
