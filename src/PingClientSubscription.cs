@@ -224,6 +224,8 @@ namespace Torrimex.Navsuite.SounderSubscription
             _SounderSocket.Bind((EndPoint)new IPEndPoint(IPAddress.Any, 0));
 
             CurrentState = SubscriptionState.SearchingForSounder;
+            // The wait for the first ping starts now, so a new subscription is not taken as silent.
+            _LastPingTime = DateTime.Now.Ticks;
             TraceLogFilter.WriteLine(TraceLevel.Verbose, "PingClientSubscription constructor called");
             AddDiagnosticsRecord();
         }
