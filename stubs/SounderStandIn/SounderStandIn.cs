@@ -100,24 +100,28 @@ namespace Torrimex.Navsuite.SounderStandIn
 
             string action;
             headers.TryGetValue("Action", out action);
+            Subscriber asked = new Subscriber
+            {
+                Offset = Header(headers, "Offset"),
+                Range = Header(headers, "Range"),
+                Samples = Header(headers, "Samples"),
+                Frequency = Header(headers, "Frequency")
+            };
             Console.WriteLine("{0} {1}: Offset {2} Range {3} Samples {4} Frequency {5}", sender, action,
-                Header(headers, "Offset"), Header(headers, "Range"), Header(headers, "Samples"), Header(headers, "Frequency"));
+                asked.Offset, asked.Range, asked.Samples, asked.Frequency);
 
             string reply;
             if (action == "Subscribe" || action == "UpdateSubscription")
             {
                 lock (_Subscribers)
                 {
-                    Subscriber subscriber;
-                    if (!_Subscribers.TryGetValue(sender, out subscriber))
+                    // An update keeps the subscriber's ping count.
+                    Subscriber known;
+                    if (_Subscribers.TryGetValue(sender, out known))
                     {
-                        subscriber = new Subscriber();
-                        _Subscribers[sender] = subscriber;
+                        asked.PingNumber = known.PingNumber;
                     }
-                    subscriber.Offset = Header(headers, "Offset");
-                    subscriber.Range = Header(headers, "Range");
-                    subscriber.Samples = Header(headers, "Samples");
-                    subscriber.Frequency = Header(headers, "Frequency");
+                    _Subscribers[sender] = asked;
                 }
                 reply = "PING/1.1 200 OK\r\nAction: " + action + "\r\nCache_Control: max-age=60\r\n\r\n";
             }
