@@ -116,6 +116,16 @@ namespace Torrimex.Navsuite.SounderSubscription
             catch (Exception exc)
             {
                 Torrimex.Toolkit.ExceptionManagement.ExceptionManager.Publish(exc);
+                // One subscription's failure must not end the loop for all of them: unless the
+                // service is stopping, a new thread takes over.
+                lock (this)
+                {
+                    if (_SubscriptionThread == Thread.CurrentThread)
+                    {
+                        _SubscriptionThread = null;
+                        StartSounderThread();
+                    }
+                }
             }
         }
 

@@ -78,6 +78,21 @@ namespace Torrimex.Navsuite.SounderSubscription.Tests
         }
 
         [Fact]
+        public void UnreadablePing_LeavesTheServiceListening()
+        {
+            ManualResetEvent pinged = new ManualResetEvent(false);
+            _Subscription.OnPingDataEvent += (sender, args) => pinged.Set();
+            _Service.AddSubscription(_Subscription);
+            IPEndPoint client;
+            ReceiveRequest(out client);
+
+            Send("PING/1.1 200 OK\r\nAction: PingData\r\n\r\n<ping><depth>12.5</depth></ping>", client);
+            Send("PING/1.1 200 OK\r\nAction: PingData\r\n\r\n<ping><depth>42</depth></ping>", client);
+
+            Assert.True(pinged.WaitOne(TimeSpan.FromSeconds(5)), "no ping after an unreadable one");
+        }
+
+        [Fact]
         public void SilentSounder_EndsTheSubscriptionThroughFatalSocketException()
         {
             ManualResetEvent fatal = new ManualResetEvent(false);
