@@ -187,9 +187,9 @@ namespace Torrimex.Navsuite.SounderSubscription
                 _Sounder = TestSounderDevice.Instance;
             }
 
-            // Throws if the text box does not hold an integer; zero or a negative number creates
-            // no subscriptions.
-            int numsubs = Convert.ToInt32(txtNumSubs.Text);
+            // The box is read on the UI thread that owns it. Throws if it does not hold an integer;
+            // zero or a negative number creates no subscriptions.
+            int numsubs = Convert.ToInt32((string)Invoke(new Func<string>(() => txtNumSubs.Text)));
             for (int index = 0; index < numsubs; index++)
             {
                 //create a subscription

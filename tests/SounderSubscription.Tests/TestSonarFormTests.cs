@@ -117,6 +117,8 @@ namespace Torrimex.Navsuite.SounderSubscription.Tests
                             return true;
                         }
                     }
+                    // The form reads its box on this, its UI thread: pump its messages as Application.Run does.
+                    Application.DoEvents();
                     Thread.Sleep(100);
                 }
                 return false;
