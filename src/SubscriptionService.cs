@@ -264,8 +264,8 @@ namespace Torrimex.Navsuite.SounderSubscription
         {
             lock (_StopLock)
             {
-                DisposeAllSubscriptions();
                 StopSounderThread();
+                DisposeAllSubscriptions();
             }
         }
 
