@@ -25,6 +25,13 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                // The device outlives the form: let go of its events and of the checker thread.
+                _Sounder.SounderDiscovered -= new TestSounderDevice.SounderDiscoveredEventHandler(_Sounder_SounderDiscovered);
+                _Sounder.FatalSocketException -= new EventHandler(_Sounder_FatalSocketException);
+                _Sounder.StopSounderAvailabilityCheckThread();
+            }
             base.Dispose(disposing);
         }
 
@@ -200,7 +207,10 @@ namespace Torrimex.Navsuite.SounderSubscription
                 if (subs != null)
                 {
                     subs.OnPingDataEvent += new PingDataEvent(subscription_OnPingDataEvent);
-                    _Subscriptions.Add(subs);
+                    lock (_Subscriptions)
+                    {
+                        _Subscriptions.Add(subs);
+                    }
 
                     //subscribe for pings
                     subs.Range = 3000; //depth 3000m at 1500m/sec == 2 seconds latency
@@ -211,7 +221,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         /// <summary>
         /// Raised from a subscription's socket path, not the UI thread, so the list is touched off
-        /// the UI thread here.
+        /// the UI thread here, under its lock.
         /// </summary>
         private void _Sounder_FatalSocketException(object sender, EventArgs e)
         {
@@ -220,13 +230,16 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         private void ShutDownSubs()
         {
-            foreach (ISounderPingSubscription item in _Subscriptions)
+            lock (_Subscriptions)
             {
-                // A fresh delegate over the same method and target compares equal, so this removes
-                // the handler added at creation.
-                item.OnPingDataEvent -= new PingDataEvent(subscription_OnPingDataEvent);
+                foreach (ISounderPingSubscription item in _Subscriptions)
+                {
+                    // A fresh delegate over the same method and target compares equal, so this removes
+                    // the handler added at creation.
+                    item.OnPingDataEvent -= new PingDataEvent(subscription_OnPingDataEvent);
+                }
+                _Subscriptions.Clear();
             }
-            _Subscriptions.Clear();
         }
 
         private void button1_Click(object sender, EventArgs e)
