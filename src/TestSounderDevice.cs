@@ -242,21 +242,25 @@ namespace Torrimex.Navsuite.SounderSubscription
 
             TraceLogFilter.Default.WriteLine(TraceLevel.Verbose, "Checking whether sounder can be pinged");
             bool fireEvent = false;
+            SounderDiscoveredEventHandler discovered = null;
             // The blocking ping, up to 1000 ms, runs inside the lock, so CreateSubscription and
             // SetSounderUnavailable wait on it.
             lock (this)
             {
-                System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
-
-                if (x.Status == System.Net.NetworkInformation.IPStatus.Success)
+                using (System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping())
                 {
-                    // Set on every successful reply, which also restores a location cleared after
-                    // a socket failure.
-                    _ServerLocation = new IPEndPoint(IPAddress.Parse(_SounderIPAddress), 52124);
-                    if (_ServerLocation != null && _SounderDiscovered != null)
+                    System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
+
+                    if (x.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
-                        fireEvent = true;
+                        // Set on every successful reply, which also restores a location cleared after
+                        // a socket failure.
+                        _ServerLocation = new IPEndPoint(IPAddress.Parse(_SounderIPAddress), 52124);
+                        if (_ServerLocation != null && _SounderDiscovered != null)
+                        {
+                            discovered = _SounderDiscovered;
+                            fireEvent = true;
+                        }
                     }
                 }
             }   // lock.
@@ -266,9 +270,9 @@ namespace Torrimex.Navsuite.SounderSubscription
             if (fireEvent)
             {
                 TraceLogFilter.Default.WriteLine(TraceLevel.Verbose, "Firing Sounder Discovered Event now");
-                // Raised on the checker thread, and re-read from the field, so a handler removed
-                // since the check can leave it null.
-                _SounderDiscovered(this, new SounderDiscoveredEventArgs());
+                // Raised on the checker thread from the copy taken under the lock, so a handler
+                // removed since the check cannot leave it null.
+                discovered(this, new SounderDiscoveredEventArgs());
             }
         }
 
@@ -286,12 +290,14 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 if (_ServerLocation != null)
                 {
-                    System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping();
-                    System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
-
-                    if (x.Status != System.Net.NetworkInformation.IPStatus.Success)
+                    using (System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping())
                     {
-                        _ServerLocation = null;
+                        System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
+
+                        if (x.Status != System.Net.NetworkInformation.IPStatus.Success)
+                        {
+                            _ServerLocation = null;
+                        }
                     }
                 }
             }
