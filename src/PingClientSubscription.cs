@@ -269,7 +269,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             StreamWriter sw = new StreamWriter(new MemoryStream(128), Encoding.ASCII);
             sw.BaseStream.Position = 0;
             sw.WriteLine("POST * PING/1.1");
-            sw.WriteLine("ACP: {0}", _ACPToken);
+            sw.WriteLine("ACP: {0}", ACPToken);
 
             sw.WriteLine("Offset: {0}", _Offset);
             sw.WriteLine("Range: {0}", _Range);
@@ -286,7 +286,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             sw.WriteLine();
             sw.Flush();
 
-            return (sw.BaseStream as MemoryStream).GetBuffer();
+            return (sw.BaseStream as MemoryStream).ToArray();
         }
 
         /// <summary>Builds an UNSUBSCRIBE message.</summary>
@@ -308,7 +308,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             sw.WriteLine();
             sw.Flush();
             
-            return (sw.BaseStream as MemoryStream).GetBuffer();
+            return (sw.BaseStream as MemoryStream).ToArray();
         }
 
         public void UpdateSubscription()
@@ -558,7 +558,7 @@ namespace Torrimex.Navsuite.SounderSubscription
                         else if (tagName == "samples")
                         {
                             samples = int.Parse(reader.ReadString());
-                            raw = new byte[_Samples];
+                            raw = new byte[samples];
                         }
                         else if (tagName == "offset")
                             offset = int.Parse(reader.ReadString());

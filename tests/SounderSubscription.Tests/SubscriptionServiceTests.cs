@@ -33,7 +33,7 @@ namespace Torrimex.Navsuite.SounderSubscription.Tests
         {
             sender = new IPEndPoint(IPAddress.Any, 0);
             // The client writes its platform's line ends.
-            return Encoding.ASCII.GetString(_Peer.Receive(ref sender)).TrimEnd('\0').Replace("\r\n", "\n");
+            return Encoding.ASCII.GetString(_Peer.Receive(ref sender)).Replace("\r\n", "\n");
         }
 
         void Send(string message, IPEndPoint target)
