@@ -241,7 +241,6 @@ namespace Torrimex.Navsuite.SounderSubscription
             }
 
             TraceLogFilter.Default.WriteLine(TraceLevel.Verbose, "Checking whether sounder can be pinged");
-            bool fireEvent = false;
             SounderDiscoveredEventHandler discovered = null;
             // The blocking ping, up to 1000 ms, runs inside the lock, so CreateSubscription and
             // SetSounderUnavailable wait on it.
@@ -259,7 +258,6 @@ namespace Torrimex.Navsuite.SounderSubscription
                         if (_ServerLocation != null && _SounderDiscovered != null)
                         {
                             discovered = _SounderDiscovered;
-                            fireEvent = true;
                         }
                     }
                 }
@@ -267,7 +265,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
             // The event is raised outside the lock so a handler calling CreateSubscription, which
             // takes the same lock, does not block the check.
-            if (fireEvent)
+            if (discovered != null)
             {
                 TraceLogFilter.Default.WriteLine(TraceLevel.Verbose, "Firing Sounder Discovered Event now");
                 // Raised on the checker thread from the copy taken under the lock, so a handler
