@@ -44,7 +44,7 @@ namespace Torrimex.Navsuite.SounderSubscription
         Thread _SounderAvailabilityCheckThread;
         IPEndPoint _ServerLocation;
 
-        internal SubscriptionService _Sounder;
+        internal SubscriptionService _SubscriptionService;
 
         #endregion IP members
 
@@ -62,7 +62,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         TestSounderDevice()
         {
-            _Sounder = new SubscriptionService();
+            _SubscriptionService = new SubscriptionService();
         }
 
         public static TestSounderDevice Instance
@@ -144,9 +144,9 @@ namespace Torrimex.Navsuite.SounderSubscription
                 {
                     // Each subscription gets the endpoint current at creation; later changes to
                     // _ServerLocation do not reach it.
-                    PingClientSubscription subscr = new PingClientSubscription(_ServerLocation, _Sounder);
+                    PingClientSubscription subscr = new PingClientSubscription(_ServerLocation, _SubscriptionService);
                      subscr.FatalSocketException += new EventHandler( sounderSub_FatalSocketException );
-                    _Sounder.AddSubscription(subscr);
+                    _SubscriptionService.AddSubscription(subscr);
 
                     return subscr;
                 }
@@ -169,12 +169,12 @@ namespace Torrimex.Navsuite.SounderSubscription
         {
             StopSounderAvailabilityCheckThread();
 
-            if (_Sounder != null)
+            if (_SubscriptionService != null)
             {
-                // After this CreateSubscription and ShutDownSubs find _Sounder null; there is no
-                // way to restart the service.
-                _Sounder.Dispose();
-                _Sounder = null;
+                // After this CreateSubscription and ShutDownSubs find _SubscriptionService null;
+                // there is no way to restart the service.
+                _SubscriptionService.Dispose();
+                _SubscriptionService = null;
             }
         }
         #endregion ShutDown
@@ -192,13 +192,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 try
                 {
-                    // Start, end and offset are measured but never used; the wait is a fixed 10 s
-                    // regardless of how long the ping took.
-                    DateTime start = DateTime.Now;
                     CheckIfSounderAvailable();
-                    DateTime end = DateTime.Now;
-
-                    TimeSpan offset = end - start;
 
                     // Sleep for ten seconds to allow time for other threads to get
                     // their work done. We do not need to run this thread constantly.
@@ -246,11 +240,11 @@ namespace Torrimex.Navsuite.SounderSubscription
             // SetSounderUnavailable wait on it.
             lock (this)
             {
-                using (System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping())
+                using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
                 {
-                    System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
+                    System.Net.NetworkInformation.PingReply reply = ping.Send(_SounderIPAddress, 1000);
 
-                    if (x.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
                         // Set on every successful reply, which also restores a location cleared after
                         // a socket failure.
@@ -276,9 +270,9 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         public void ShutDownSubs()
         {
-            if (_Sounder != null)
+            if (_SubscriptionService != null)
             {
-                _Sounder.Stop();
+                _SubscriptionService.Stop();
             }
         }
 
@@ -288,11 +282,11 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 if (_ServerLocation != null)
                 {
-                    using (System.Net.NetworkInformation.Ping pingThing = new System.Net.NetworkInformation.Ping())
+                    using (System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping())
                     {
-                        System.Net.NetworkInformation.PingReply x = pingThing.Send(_SounderIPAddress, 1000);
+                        System.Net.NetworkInformation.PingReply reply = ping.Send(_SounderIPAddress, 1000);
 
-                        if (x.Status != System.Net.NetworkInformation.IPStatus.Success)
+                        if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
                         {
                             _ServerLocation = null;
                         }
