@@ -217,11 +217,11 @@ namespace Torrimex.Navsuite.SounderSubscription
             _EndPoint = new IPEndPoint(IPAddress.Any, 0);
 
             _SounderSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            _SounderSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, sOCKET_TIMEOUT);
-            _SounderSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, sOCKET_TIMEOUT);
+            _SounderSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, SOCKET_TIMEOUT);
+            _SounderSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, SOCKET_TIMEOUT);
             SocketManager.Instance.RegisterSocket(_SounderSocket);
           
-            _SounderSocket.Bind((EndPoint)new IPEndPoint(IPAddress.Any, 0));
+            _SounderSocket.Bind(new IPEndPoint(IPAddress.Any, 0));
 
             CurrentState = SubscriptionState.SearchingForSounder;
             // The wait for the first ping starts now, so a new subscription is not taken as silent.
@@ -239,7 +239,7 @@ namespace Torrimex.Navsuite.SounderSubscription
         /// called.</remarks>
         public void ResetSubcriptionTimeOut(long TTL)
         {
-            _SubscriptionExpiryTime = DateTime.Now.Ticks + (10000000 * TTL);
+            _SubscriptionExpiryTime = DateTime.Now.Ticks + (TimeSpan.TicksPerSecond * TTL);
             TraceLogFilter.WriteLine(TraceLevel.Verbose, "Sounder Updated Subscription timeout setting");
         }
 
@@ -301,7 +301,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             sw.WriteLine("Offset: {0}", 0);
             sw.WriteLine("Range: {0}", 0);
             sw.WriteLine("Samples: {0}", 0);
-            sw.WriteLine("Frequency: {0}", (int)0);
+            sw.WriteLine("Frequency: {0}", 0);
 
             sw.WriteLine("Action: Unsubscribe");
 
@@ -403,8 +403,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
                 while ((tLine = input.ReadLine()) != null)
                 {
-                    int tLength = tLine.Length;
-                    if (tLength == 0) break;
+                    if (tLine.Length == 0) break;
 
                     int tDelimOffset = tLine.IndexOf(':', 0);
 
@@ -503,7 +502,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         const long CACHE_CONTROL_FACTOR = 2;
         const long DEFAULT_REFRESH_TIME = 30;	// in seconds (30 seconds is pretty reasonable)
-        const int sOCKET_TIMEOUT = 10000;
+        const int SOCKET_TIMEOUT = 10000;
 
 
 
@@ -589,8 +588,7 @@ namespace Torrimex.Navsuite.SounderSubscription
                         }
                         else if (tagName == "fishlist")
                         {
-                            string fishcount = reader.GetAttribute("fishcount");
-                            int fishlength = Int32.Parse(fishcount);
+                            int fishlength = Int32.Parse(reader.GetAttribute("fishcount"));
                             if (fishlength > 0)
                             {
                                 List<Fish> fishRecords = new List<Fish>();
@@ -651,8 +649,7 @@ namespace Torrimex.Navsuite.SounderSubscription
                     case XmlNodeType.Element:
                         if (tagName == "size")
                         {
-                            string size = xml.ReadString();
-                            fish._Size = int.Parse(size);
+                            fish._Size = int.Parse(xml.ReadString());
                             count++;
                         }
                         else if (tagName == "depth")
@@ -735,18 +732,18 @@ namespace Torrimex.Navsuite.SounderSubscription
                 if (_SounderSocket != null)
                 {
 
-                    byte[] _sendBuffer;
+                    byte[] sendBuffer;
                     if (_State == SubscriptionState.SearchingForSounder)
                     {
-                        _sendBuffer = BuildMessage(true);
+                        sendBuffer = BuildMessage(true);
                         _InitialSendDone = true;
                     }
                     else
                     {
-                        _sendBuffer = BuildMessage(false);
+                        sendBuffer = BuildMessage(false);
                     }
 
-                    _SounderSocket.SendTo(_sendBuffer, 0, _sendBuffer.Length, SocketFlags.None, _SounderEndPoint);
+                    _SounderSocket.SendTo(sendBuffer, 0, sendBuffer.Length, SocketFlags.None, _SounderEndPoint);
                }
             }
             catch (SocketException ex)
@@ -775,9 +772,9 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 if (_SounderSocket != null)
                 {
-                    byte[] _sendBuffer = BuildUnSubscribeMessage();
+                    byte[] sendBuffer = BuildUnSubscribeMessage();
 
-                    _SounderSocket.SendTo(_sendBuffer, 0, _sendBuffer.Length, SocketFlags.None, _SounderEndPoint);
+                    _SounderSocket.SendTo(sendBuffer, 0, sendBuffer.Length, SocketFlags.None, _SounderEndPoint);
                 }
             }
             catch (SocketException ex)
@@ -798,7 +795,7 @@ namespace Torrimex.Navsuite.SounderSubscription
         public void Dispose()
         {
             _Disposed = true;
-            Dispose(_Disposed);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
