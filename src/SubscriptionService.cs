@@ -31,8 +31,7 @@ namespace Torrimex.Navsuite.SounderSubscription
                 {
                     _Stopping = false;
                     _SubscriptionThread = new Thread(new System.Threading.ThreadStart(SounderSubscriptionHandler));
-                    _SubscriptionThread.Name =
-                        String.Format("SounderSubscription");
+                    _SubscriptionThread.Name = "SounderSubscription";
                     
                     _SubscriptionThread.IsBackground = true;
                     _SubscriptionThread.Start();
@@ -180,7 +179,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             // Test to see if we have had any communications lately, if we haven't had
             // any communications with the sounder for last time ping time is
             // equal to how long to subscribe for then we are hecking out for some reason
-            if (sub.LastPingTime < (DateTime.Now.Ticks - (10000000 * sub.SubscriptionRefreshTime)))
+            if (sub.LastPingTime < (DateTime.Now.Ticks - (TimeSpan.TicksPerSecond * sub.SubscriptionRefreshTime)))
             {
                 return true;
             }
@@ -191,9 +190,7 @@ namespace Torrimex.Navsuite.SounderSubscription
         //add subscription
         public void AddSubscription(ISounderPingSubscription client)
         {
-            ISounderPingSubscription sub = (ISounderPingSubscription)client;
-
-            int subKey = sub.SounderSocket.Handle.ToInt32();
+            int subKey = client.SounderSocket.Handle.ToInt32();
 
             lock (this)
             {
@@ -205,7 +202,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
             lock (_Subscriptions)
             {
-                _Subscriptions[subKey] = sub;
+                _Subscriptions[subKey] = client;
             }
             StartSounderThread();
         }
@@ -213,8 +210,7 @@ namespace Torrimex.Navsuite.SounderSubscription
 
         public void RemoveSubscription(ISounderPingSubscription client)
         {
-            ISounderPingSubscription sub = (ISounderPingSubscription)client;
-            RemoveSubscription(sub.SounderSocket.Handle.ToInt32());
+            RemoveSubscription(client.SounderSocket.Handle.ToInt32());
         }
 
         void RemoveSubscription(int key)
@@ -237,7 +233,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             {
                 lock (_Subscriptions)
                 {
-                    var subs = new PingClientSubscription[0];
+                    PingClientSubscription[] subs;
 
                     lock (_Subscriptions)
                     {
@@ -276,7 +272,7 @@ namespace Torrimex.Navsuite.SounderSubscription
             if (!_Disposed)
             {
                 _Disposed = true;
-                Dispose(_Disposed);
+                Dispose(true);
                 GC.SuppressFinalize(this);
             }
         }
