@@ -200,21 +200,21 @@ namespace Torrimex.Navsuite.SounderSubscription
             for (int index = 0; index < numsubs; index++)
             {
                 //create a subscription
-                ISounderPingSubscription subs = _Sounder.CreateSubscription();
+                ISounderPingSubscription subscription = _Sounder.CreateSubscription();
 
                 // A null comes back while no sounder reply has set the server location, so that
                 // slot is skipped and fewer subscriptions than asked may exist.
-                if (subs != null)
+                if (subscription != null)
                 {
-                    subs.OnPingDataEvent += new PingDataEvent(subscription_OnPingDataEvent);
+                    subscription.OnPingDataEvent += new PingDataEvent(subscription_OnPingDataEvent);
                     lock (_Subscriptions)
                     {
-                        _Subscriptions.Add(subs);
+                        _Subscriptions.Add(subscription);
                     }
 
                     //subscribe for pings
-                    subs.Range = 3000; //depth 3000m at 1500m/sec == 2 seconds latency
-                    subs.Samples = 1200;
+                    subscription.Range = 3000; //depth 3000m at 1500m/sec == 2 seconds latency
+                    subscription.Samples = 1200;
                 }
             }
         }
