@@ -249,10 +249,7 @@ namespace Torrimex.Navsuite.SounderSubscription
                         // Set on every successful reply, which also restores a location cleared after
                         // a socket failure.
                         _ServerLocation = new IPEndPoint(IPAddress.Parse(_SounderIPAddress), 52124);
-                        if (_ServerLocation != null && _SounderDiscovered != null)
-                        {
-                            discovered = _SounderDiscovered;
-                        }
+                        discovered = _SounderDiscovered;
                     }
                 }
             }   // lock.
